@@ -252,6 +252,7 @@ namespace galviNix
         {
             try
             {
+                UnregisterWA.setSession(new Session());
                 UnregisterWA.execute("c:\\inetpub\\wwwroot\\arcgis\\WebAdaptor.config");
             }
             catch (Exception ex)

@@ -512,9 +512,7 @@ namespace ixbeZa
             // An ID of 0 means the lookup did not find the site, so nothing is created.
             if (swi.ID > 0)
             {
-              // The virtual directory is mapped to the site's root folder, not to a subfolder. The
-              // logged path below adds the name only for display.
-              su.CreateVirtualDirectory(swi.Name, webAppName, swi.DiskPath);
+              su.CreateVirtualDirectory(swi.Name, webAppName, string.Format("{0}\\{1}", swi.DiskPath, webAppName));
 
               session.Log(
                   string.Format("Web site: {0}, Virtual Directory name {1}, Disk path: {2}",
@@ -906,7 +904,7 @@ namespace ixbeZa
           //Check virtual directory existance
           if (bValidVDir)
           {
-            if (vdirOrFolder.Equals("web adaptor"))
+            if (vdirOrFolder.Equals("Web Adaptor"))
             {
               Record record2 = new Record(3);
               record2[1] = 27702;
@@ -1859,7 +1857,6 @@ namespace ixbeZa
               Application appWebSite = site.Applications["/"];
               if (appWebSite != null)
               {
-                // Its path is the given folder as passed; CreateVDir passes the site root.
                 appWebSite.VirtualDirectories.Add(webAppName, webAppDiskPath);
                 serverMgr.CommitChanges();
                 success = true;

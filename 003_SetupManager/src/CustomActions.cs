@@ -27,7 +27,7 @@ namespace SetupManager
 
             // CustomActionData is a pipe-separated list read by position:
             // host|instance|child|port|windir|verify|modefile. Any trailing field left out stays
-            // an empty string, and the child field is read but never used below.
+            // an empty string.
             string[] strArrParams = strCustomData.Split('|');
             if (strArrParams.Length > 0)
             {
@@ -84,10 +84,10 @@ namespace SetupManager
             string strData = "myHost:" + strHost + " instance: " + strInstanceName + " siteport: " + strSiteport + " pathToIsapiDll: " + strAspNetISAPIPath + " verifyFile: " + strVerify;
             session.Log(String.Format("Parsed Data: {0}", strData));
 
-            // No child folder is passed, so the mapping always goes on the site's application
-            // folder itself (ROOT/instance). The last two arguments make this an install, not a
-            // removal.
-            RegisterWildCardInFolder(strHost, strInstanceName, "", strSiteport, strAspNetISAPIPath, false, strVerify);
+            // The mapping goes on the child folder when one is given, else on the site's
+            // application folder itself (ROOT/instance). The last two arguments make this an
+            // install, not a removal.
+            RegisterWildCardInFolder(strHost, strInstanceName, strChildInstanceName, strSiteport, strAspNetISAPIPath, false, strVerify);
 
             // Success is returned even when RegisterWildCardInFolder returns false, so a failed
             // mapping does not stop the install.

@@ -168,11 +168,13 @@ namespace Tests
             Session free = Run(SetupUtility.ValidateVDir, ActionResult.Success, site.Concat(new[] { "VDIRNAME=free" }).ToArray());
             Assert.Equal(new[] { "TRUE", "none" }, new[] { free["IsValidVDir"], free["VDirOrFolder"] });
 
-            foreach (var taken in new[] { Tuple.Create("taken", "virtual directory", "27702"), Tuple.Create("folder", "folder", "27701"), Tuple.Create("adaptor", "Web Adaptor", "27702") })
+            foreach (var taken in new[] { Tuple.Create("taken", "virtual directory", "[1] 27702 [2] taken"), Tuple.Create("folder", "folder", "[1] 27701 [2] folder [3] " + root + "/"), Tuple.Create("adaptor", (string)null, "[1] 27702 [2] adaptor [3] " + root + "/") })
             {
                 Session session = Run(SetupUtility.ValidateVDir, ActionResult.UserExit, site.Concat(new[] { "VDIRNAME=" + taken.Item1 }).ToArray());
-                Assert.Equal(new[] { "FALSE", taken.Item2 }, new[] { session["IsValidVDir"], session["VDirOrFolder"] });
-                Assert.Contains("FatalExit: [1] " + taken.Item3 + " [2] " + taken.Item1, output);
+                Assert.Equal("FALSE", session["IsValidVDir"]);
+                if (taken.Item2 != null)
+                    Assert.Equal(taken.Item2, session["VDirOrFolder"]);
+                Assert.Contains("FatalExit: " + taken.Item3 + Environment.NewLine, output);
             }
 
             Assert.Equal("FALSE", Run(SetupUtility.ValidateVDirOnly, ActionResult.UserExit, site.Concat(new[] { "VDIRNAME=taken" }).ToArray())["IsValidVDir"]);

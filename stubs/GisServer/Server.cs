@@ -1,4 +1,4 @@
-// Stand-in for the GIS server's web adaptor unregistration:
+// Stand-in for the GIS server's adaptor unregistration:
 // GisServer.exe <listener prefix> <plain shared key> [<registered id> ...]
 using System;
 using System.Collections.Generic;
@@ -100,7 +100,7 @@ namespace GisServer
             if (requestedUrl != request.Url.AbsoluteUri)
                 return Error("Request id names " + requestedUrl + ", not " + request.Url.AbsoluteUri);
             if (!registered.Remove(id))
-                return Error("Web adaptor " + id + " is not registered");
+                return Error("Adaptor " + id + " is not registered");
             return "{\"status\":\"success\"}";
         }
 

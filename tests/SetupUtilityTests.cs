@@ -153,6 +153,9 @@ namespace Tests
 
             Run(SetupUtility.DeleteVirtualDirectory, ActionResult.Success, "CustomActionData=1|wa1");
             Assert.Null(Find("//virtualDirectory[@path='/wa1']"));
+
+            Run(SetupUtility.DeleteVirtualDirectory, ActionResult.Success, "CustomActionData=1|wa1");
+            Assert.Contains("Delete virtual directory wa1 was failure", output);
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace ixbeZa
     [CustomAction]
     public static ActionResult ListSiteNames(Session session)
     {
+      View lstview = null;
       // Each custom action catches its own exceptions, logs them and returns Failure, so the
       // installer gets a result code instead of an unhandled exception.
       try
@@ -54,7 +55,7 @@ namespace ixbeZa
         session.Log("WEBSITELIST: " + strWebSiteList);
         
         //Open the Listbox MSI table for updating
-        View lstview = session.Database.OpenView("SELECT * FROM `ListBox` WHERE `Property`='WEBSITELIST'");
+        lstview = session.Database.OpenView("SELECT * FROM `ListBox` WHERE `Property`='WEBSITELIST'");
 
         //Get a list of web site information
         SetupUtility su = new SetupUtility();
@@ -109,6 +110,8 @@ namespace ixbeZa
       catch (Exception err)
       {
         session.Log("ListSiteNames Exception: " + err.ToString());
+        if (lstview != null)
+          lstview.Close();
         return ActionResult.Failure;
       }
       return ActionResult.Success;
@@ -1440,9 +1443,9 @@ namespace ixbeZa
     /// </summary>
     public static void GetAppPoolDefaultNetVer(ref string dotNetVer)
     {
-      // The ServerManager is created and discarded; the version is fixed regardless of the
+      // The ServerManager is created and disposed; the version is fixed regardless of the
       // machine.
-      new ServerManager();
+      new ServerManager().Dispose();
 
       //It is a .Net 4.0 machine - no need to check the app pool.
       dotNetVer = "v4.0";
@@ -1944,10 +1947,13 @@ namespace ixbeZa
             {
               //Remove virtual directory
               VirtualDirectory vDir = app.VirtualDirectories[webAppName];
-              app.VirtualDirectories.Remove(vDir);
-              serverMgr.CommitChanges();
+              if (vDir != null)
+              {
+                app.VirtualDirectories.Remove(vDir);
+                serverMgr.CommitChanges();
 
-              success = true;
+                success = true;
+              }
             }
           }
         }

@@ -19,7 +19,7 @@ namespace Tests
         {
             string config = Path.GetTempFileName();
             File.WriteAllText(config, string.Format(
-                "<Config><GISServer><SiteUrl>http://{0}:{1}</SiteUrl><Nodes><Node>{2}</Node></Nodes>" +
+                "<Config><GISServer><SiteUrl>http://{0}:{1}</SiteUrl><HttpPort>{1}</HttpPort><Nodes><Node>{2}</Node></Nodes>" +
                 "<SharedKey>{3}</SharedKey><Id>wa7</Id></GISServer></Config>",
                 siteHost, Port, string.Join("</Node><Node>", nodes), AesEncryptor.Encrypt(sharedKey, "")));
             UnregisterWA.setSession(new Session());
@@ -52,16 +52,20 @@ namespace Tests
         {
             var site = Listen("127.0.0.21");
             var node = Listen("127.0.0.22", "wa7");
+            var other = Listen("127.0.0.23", "wa7");
             try
             {
                 Assert.True(Unregister("127.0.0.21", "right key", "127.0.0.29", "127.0.0.22"));
-                // The id is gone from the node now, so every server answers error.
+                // Nothing listens on the site's address: the nodes are still tried.
+                Assert.True(Unregister("127.0.0.20", "right key", "127.0.0.23"));
+                // The id is gone from the nodes now, so every server answers error.
                 Assert.False(Unregister("127.0.0.21", "right key", "127.0.0.22"));
             }
             finally
             {
                 site.Stop();
                 node.Stop();
+                other.Stop();
             }
         }
 

@@ -125,13 +125,20 @@ namespace galviNix
                 string unRegisterPostData = string.Format("f=json&requestID={0}", (object)str4);
                 session.Log(string.Format("DBG: unRegisterPostData = {0}", (object)unRegisterPostData));
                 session.Log("DBG: invoking GetAdminJsonResponse");
-                JsonObject firstResponse = UnregisterWA.GetAdminJsonResponse(str2, unRegisterPostData, UnregisterWA.id);
-                string firstResult = firstResponse.ToJson();
-                session.Log(string.Format("DBG: After GetAdminJsonResponse, result = {0}", (object)firstResult));
-                if (firstResponse.TryGetString("status", out key) && string.Compare("success", key, true) == 0)
+                try
                 {
-                    session.Log("DBG: Operation succeeded, returning without iterating over nodes");
-                    return true;
+                    JsonObject firstResponse = UnregisterWA.GetAdminJsonResponse(str2, unRegisterPostData, UnregisterWA.id);
+                    string firstResult = firstResponse.ToJson();
+                    session.Log(string.Format("DBG: After GetAdminJsonResponse, result = {0}", (object)firstResult));
+                    if (firstResponse.TryGetString("status", out key) && string.Compare("success", key, true) == 0)
+                    {
+                        session.Log("DBG: Operation succeeded, returning without iterating over nodes");
+                        return true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    session.Log(string.Format("DBG: Site exception caught - {0}", (object)ex));
                 }
                 session.Log("DBG: Previous operation failed, iterating over nodes");
                 int index = 0;
@@ -142,9 +149,9 @@ namespace galviNix
                     try
                     {
                         UriBuilder uriBuilder = new UriBuilder(UnregisterWA.siteUrl);
-                        uriBuilder.Scheme = uriBuilder.Scheme;
+                        uriBuilder.Scheme = UnregisterWA.protocol;
                         uriBuilder.Host = array[index++];
-                        uriBuilder.Port = uriBuilder.Port;
+                        uriBuilder.Port = (string.Compare("HTTPS", UnregisterWA.protocol, true) == 0 ? UnregisterWA.httpsPort : UnregisterWA.httpPort).Value;
                         string restUrl = string.Format("{0}arcgis/admin/system/webadaptors/{1}/unregister", (object)uriBuilder, (object)UnregisterWA.id);
                         session.Log(string.Format("DBG: unRegisterWebAdaptorUrl = {0}", (object)restUrl));
                         string str5 = AesEncryptor.Encrypt(restUrl, str1).Replace('+', '-').Replace('/', '_').Replace('=', '.');

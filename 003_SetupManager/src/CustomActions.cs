@@ -184,11 +184,11 @@ namespace SetupManager
                 bool removed = false;
                 // ScriptMaps holds one string per extension mapping, and an entry's first
                 // comma-separated field is the extension.
-                Array exts = (Array)properties["ScriptMaps"].Value;
-                for (int i = 0, count = exts.Length; i < count; i++)
+                PropertyValueCollection exts = properties["ScriptMaps"];
+                for (int i = 0, count = exts.Count; i < count; i++)
                 {
                     // aspnet_isapi is wildcarded already or true wildcarded
-                    if (exts.GetValue(i).ToString().IndexOf(".*") == 0 || exts.GetValue(i).ToString().IndexOf("*") == 0)
+                    if (exts[i].ToString().IndexOf(".*") == 0 || exts[i].ToString().IndexOf("*") == 0)
                     {
                         removed = true;
                         break;

@@ -54,6 +54,11 @@ namespace System.DirectoryServices
             get { return values.Count; }
         }
 
+        public object this[int index]
+        {
+            get { return values[index]; }
+        }
+
         public void Insert(int index, object value)
         {
             values.Insert(index, (string)value);

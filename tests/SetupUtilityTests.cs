@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The custom actions of 001_ixbeZa, run as Windows Installer runs them, against a temporary
+    // The custom actions of ixbeZa, run as Windows Installer runs them, against a temporary
     // applicationHost.config: site 1 (started, http 80 and https 443) and site 2 (stopped, http 8080).
     public class SetupUtilityTests : IDisposable
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // wildCardMapping of 003_SetupManager against a temporary MetaBase.xml: site 1 on port 80 and
+    // wildCardMapping of SetupManager against a temporary MetaBase.xml: site 1 on port 80 and
     // secure port 443 with ROOT/viewer and its child ROOT/viewer/tools, site 2 on port 8080.
     public class WildCardMappingTests : IDisposable
     {

@@ -25,12 +25,11 @@ namespace galviNix
 
         internal static bool LoadProperties(string filePath)
         {
-            bool flag = false;
+            bool loaded = false;
             if (!File.Exists(filePath))
             {
-                Console.WriteLine(string.Format("File {0} does not exist...", (object)filePath));
-                flag = false;
-                return flag;
+                Console.WriteLine(string.Format("File {0} does not exist...", filePath));
+                return false;
             }
             XmlDocument xmlDocument = new XmlDocument();
             try
@@ -39,14 +38,13 @@ namespace galviNix
             }
             catch (XmlException ex)
             {
-                Console.WriteLine(string.Format("Unable to load XML content from file {0} : {1}...", (object)filePath, (object)ex.Message));
-                flag = false;
-                return flag;
+                Console.WriteLine(string.Format("Unable to load XML content from file {0} : {1}...", filePath, ex.Message));
+                return false;
             }
             XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/Config/GISServer");
             if (xmlNodeList.Count <= 0)
             {
-                flag = false;
+                loaded = false;
             }
             else
             {
@@ -57,24 +55,18 @@ namespace galviNix
                     {
                         if (childNode.LocalName == "Nodes" && childNode.HasChildNodes)
                         {
-                            foreach (XmlNode childNode1 in childNode.ChildNodes)
+                            foreach (XmlNode siteNode in childNode.ChildNodes)
                             {
-                                UnregisterWA.siteNodes.Add((object)childNode1.InnerText);
+                                UnregisterWA.siteNodes.Add(siteNode.InnerText);
                                 ++UnregisterWA.nodecount;
                             }
                         }
                         else if (childNode.LocalName == "SiteUrl")
                             UnregisterWA.siteUrl = childNode.InnerText;
                         else if (childNode.LocalName == "HttpPort")
-                        {
-                            string s = childNode.InnerText;
-                            UnregisterWA.httpPort = new int?(int.Parse(s));
-                        }
+                            UnregisterWA.httpPort = int.Parse(childNode.InnerText);
                         else if (childNode.LocalName == "HttpsPort")
-                        {
-                            string s = childNode.InnerText;
-                            UnregisterWA.httpsPort = new int?(int.Parse(s));
-                        }
+                            UnregisterWA.httpsPort = int.Parse(childNode.InnerText);
                         else if (childNode.LocalName == "SharedKey")
                             UnregisterWA.sharedKey = childNode.InnerText;
                         else if (childNode.LocalName == "Id")
@@ -83,9 +75,9 @@ namespace galviNix
                             UnregisterWA.protocol = childNode.InnerText;
                     }
                 }
-                flag = true;
+                loaded = true;
             }
-            return flag;
+            return loaded;
         }
 
         public static void setSession(Session ssn)
@@ -98,7 +90,7 @@ namespace galviNix
             session.Log("Executing unregistration of WebAdaptor");
             if (!UnregisterWA.LoadProperties(filePath))
             {
-                session.Log(string.Format("Unable to load Web Adaptor properties from {0}", (object)filePath));
+                session.Log(string.Format("Unable to load Web Adaptor properties from {0}", filePath));
                 return false;
             }
             if (UnregisterWA.nodecount != 0 && !string.IsNullOrEmpty(UnregisterWA.sharedKey) && !string.IsNullOrEmpty(UnregisterWA.id))
@@ -109,28 +101,26 @@ namespace galviNix
 
         internal static bool unRegisterWebAdaptor()
         {
-            session.Log(string.Format("DBG: Inside unRegisterWebAdaptor with values {0} {1} ", (object) UnregisterWA.id, (object) UnregisterWA.siteUrl));
+            session.Log(string.Format("DBG: Inside unRegisterWebAdaptor with values {0} {1} ", UnregisterWA.id, UnregisterWA.siteUrl));
             try
             {
                 if (string.IsNullOrEmpty(UnregisterWA.id) || string.IsNullOrEmpty(UnregisterWA.sharedKey) || string.IsNullOrEmpty(UnregisterWA.siteUrl))
                     return true;
-                string str1 = AesEncryptor.Decrypt(UnregisterWA.sharedKey, "");
+                string sharedKeyPlainText = AesEncryptor.Decrypt(UnregisterWA.sharedKey, "");
                 session.Log("DBG: Got sharedKeyPlainText");
-                string str2 = UnregisterWA.siteUrl + "/arcgis/admin/system/webadaptors/" + UnregisterWA.id + "/unregister";
-                string str3 = AesEncryptor.Encrypt(str2, str1);
-                session.Log(string.Format("DBG: unRegisterWebAdaptorUrl = {0}", (object)str2));
-                string str4 = str3.Replace('+', '-').Replace('/', '_').Replace('=', '.');
-                session.Log(string.Format("DBG: reqId = {0}", (object)str4));
-                string key;
-                string unRegisterPostData = string.Format("f=json&requestID={0}", (object)str4);
-                session.Log(string.Format("DBG: unRegisterPostData = {0}", (object)unRegisterPostData));
+                string unRegisterWebAdaptorUrl = UnregisterWA.siteUrl + "/arcgis/admin/system/webadaptors/" + UnregisterWA.id + "/unregister";
+                session.Log(string.Format("DBG: unRegisterWebAdaptorUrl = {0}", unRegisterWebAdaptorUrl));
+                string reqId = AesEncryptor.Encrypt(unRegisterWebAdaptorUrl, sharedKeyPlainText).Replace('+', '-').Replace('/', '_').Replace('=', '.');
+                session.Log(string.Format("DBG: reqId = {0}", reqId));
+                string status;
+                string unRegisterPostData = string.Format("f=json&requestID={0}", reqId);
+                session.Log(string.Format("DBG: unRegisterPostData = {0}", unRegisterPostData));
                 session.Log("DBG: invoking GetAdminJsonResponse");
                 try
                 {
-                    JsonObject firstResponse = UnregisterWA.GetAdminJsonResponse(str2, unRegisterPostData, UnregisterWA.id);
-                    string firstResult = firstResponse.ToJson();
-                    session.Log(string.Format("DBG: After GetAdminJsonResponse, result = {0}", (object)firstResult));
-                    if (firstResponse.TryGetString("status", out key) && string.Compare("success", key, true) == 0)
+                    JsonObject firstResponse = UnregisterWA.GetAdminJsonResponse(unRegisterWebAdaptorUrl, unRegisterPostData, UnregisterWA.id);
+                    session.Log(string.Format("DBG: After GetAdminJsonResponse, result = {0}", firstResponse.ToJson()));
+                    if (firstResponse.TryGetString("status", out status) && string.Compare("success", status, true) == 0)
                     {
                         session.Log("DBG: Operation succeeded, returning without iterating over nodes");
                         return true;
@@ -138,55 +128,54 @@ namespace galviNix
                 }
                 catch (Exception ex)
                 {
-                    session.Log(string.Format("DBG: Site exception caught - {0}", (object)ex));
+                    session.Log(string.Format("DBG: Site exception caught - {0}", ex));
                 }
                 session.Log("DBG: Previous operation failed, iterating over nodes");
                 int index = 0;
-                string[] array = (string[])UnregisterWA.siteNodes.ToArray(typeof(string));
-                bool flag = true;
+                string[] nodes = (string[])UnregisterWA.siteNodes.ToArray(typeof(string));
+                bool failed = true;
                 do
                 {
                     try
                     {
                         UriBuilder uriBuilder = new UriBuilder(UnregisterWA.siteUrl);
                         uriBuilder.Scheme = UnregisterWA.protocol;
-                        uriBuilder.Host = array[index++];
+                        uriBuilder.Host = nodes[index++];
                         uriBuilder.Port = (string.Compare("HTTPS", UnregisterWA.protocol, true) == 0 ? UnregisterWA.httpsPort : UnregisterWA.httpPort).Value;
-                        string restUrl = string.Format("{0}arcgis/admin/system/webadaptors/{1}/unregister", (object)uriBuilder, (object)UnregisterWA.id);
-                        session.Log(string.Format("DBG: unRegisterWebAdaptorUrl = {0}", (object)restUrl));
-                        string str5 = AesEncryptor.Encrypt(restUrl, str1).Replace('+', '-').Replace('/', '_').Replace('=', '.');
-                        session.Log(string.Format("DBG: reqId = {0}", (object)str5));
-                        string postData = string.Format("f=json&requestId={0}", (object)str5);
-                        session.Log(string.Format("DBG: unRegister POST Data = {0}", (object)postData));
+                        string restUrl = string.Format("{0}arcgis/admin/system/webadaptors/{1}/unregister", uriBuilder, UnregisterWA.id);
+                        session.Log(string.Format("DBG: unRegisterWebAdaptorUrl = {0}", restUrl));
+                        string nodeReqId = AesEncryptor.Encrypt(restUrl, sharedKeyPlainText).Replace('+', '-').Replace('/', '_').Replace('=', '.');
+                        session.Log(string.Format("DBG: reqId = {0}", nodeReqId));
+                        string postData = string.Format("f=json&requestId={0}", nodeReqId);
+                        session.Log(string.Format("DBG: unRegister POST Data = {0}", postData));
                         session.Log("DBG: Invoking GetAdminJsonResponse");
                         JsonObject jsonObject = UnregisterWA.GetAdminJsonResponse(restUrl, postData, UnregisterWA.id);
                         session.Log("DBG: AFter invoking GetAdminJsonResponse");
-                        string str6 = jsonObject.ToJson();
-                        session.Log(string.Format("DBG: Got back result {0}", (object)str6));
-                        if (jsonObject.TryGetString("status", out key) && string.Compare("success", key, true) == 0)
+                        session.Log(string.Format("DBG: Got back result {0}", jsonObject.ToJson()));
+                        if (jsonObject.TryGetString("status", out status) && string.Compare("success", status, true) == 0)
                         {
                             session.Log("DBG: Got back success, breaking out");
-                            flag = false;
+                            failed = false;
                             break;
                         }
                     }
                     catch (Exception ex)
                     {
-                        session.Log(string.Format("DBG: Inner exception caught - {0}", (object)ex));
+                        session.Log(string.Format("DBG: Inner exception caught - {0}", ex));
                     }
                     session.Log("DBG: Got back failure, continuing to next node");
                 }
                 while (index < UnregisterWA.siteNodes.Count);
-                if (flag)
+                if (failed)
                     session.Log("DBG: Finished iterating over nodes with no success");
                 else
                     session.Log("DBG: Got success while iterating over nodes");
-                return !flag;
+                return !failed;
 
             }
             catch (Exception ex)
             {
-                session.Log(string.Format("DBG: Outer Exception caught {0}", (object)ex));
+                session.Log(string.Format("DBG: Outer Exception caught {0}", ex));
                 return false;
             }
         }
@@ -196,23 +185,23 @@ namespace galviNix
             int length = hex.Length;
             if (length % 2 != 0)
                 hex = "0" + hex;
-            byte[] numArray = new byte[hex.Length / 2];
+            byte[] bytes = new byte[hex.Length / 2];
             for (int index = 0; index < length; index += 2)
-                numArray[index / 2] = Convert.ToByte(hex.Substring(index, 2), 16);
-            return numArray;
+                bytes[index / 2] = Convert.ToByte(hex.Substring(index, 2), 16);
+            return bytes;
         }
 
         public static string BytesToHexStr(byte[] ba)
         {
             StringBuilder stringBuilder = new StringBuilder(ba.Length * 2);
             foreach (byte num in ba)
-                stringBuilder.AppendFormat("{0:x2}", (object)num);
+                stringBuilder.AppendFormat("{0:x2}", num);
             return stringBuilder.ToString();
         }
 
         public static JsonObject GetAdminJsonResponse(string restUrl, string postData, string webadaptorid)
         {
-            session.Log(string.Format("DBG: Inside GetAdminJsonResponse, restUrl={0}, postData={1}, webadaptorId={2}", (object)restUrl, (object)postData, (object)webadaptorid));
+            session.Log(string.Format("DBG: Inside GetAdminJsonResponse, restUrl={0}, postData={1}, webadaptorId={2}", restUrl, postData, webadaptorid));
             session.Log("DBG: Initializing ServicePointManager primitives to support TLS/TLS11/TLS12");
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.DefaultConnectionLimit = 9999;
@@ -224,17 +213,14 @@ namespace galviNix
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
                 WebHeaderCollection webHeaderCollection = httpWebRequest.Headers;
-                session.Log(string.Format("DBG: Adding header webAdaptorId with value {0}", (object)webadaptorid));
+                session.Log(string.Format("DBG: Adding header webAdaptorId with value {0}", webadaptorid));
                 webHeaderCollection.Add("webAdaptorID", webadaptorid);
                 session.Log("DBG: Header List:");
                 foreach (string key in webHeaderCollection.AllKeys)
-                {
-                    string str = webHeaderCollection[key];
-                    session.Log(string.Format("DBG:\t{0} : {1}", (object)key, (object)str));
-                }
+                    session.Log(string.Format("DBG:\t{0} : {1}", key, webHeaderCollection[key]));
                 session.Log("DBG: setting request timeout to 10s");
                 httpWebRequest.Timeout = 10000;
-                session.Log(string.Format("DBG: Making request {0}", (object)httpWebRequest.ToString()));
+                session.Log(string.Format("DBG: Making request {0}", httpWebRequest.ToString()));
                 using (Stream requestStream = httpWebRequest.GetRequestStream())
                 {
                     requestStream.Write(Encoding.UTF8.GetBytes(postData), 0, postData.Length);
@@ -247,10 +233,9 @@ namespace galviNix
             {
                 using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
                 {
-                    string s = streamReader.ReadToEnd();
-                    session.Log(string.Format("DBG: Response JSON = {0}", (object)s));
-                    JsonObject jsonObject = new JsonObject(s);
-                    return jsonObject;
+                    string json = streamReader.ReadToEnd();
+                    session.Log(string.Format("DBG: Response JSON = {0}", json));
+                    return new JsonObject(json);
                 }
             }
         }
@@ -264,7 +249,7 @@ namespace galviNix
             }
             catch (Exception ex)
             {
-                Console.WriteLine((object)ex);
+                Console.WriteLine(ex);
             }
 
         }

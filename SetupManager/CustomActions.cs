@@ -181,7 +181,7 @@ namespace SetupManager
                 string value = String.Format("*,{0}aspnet_isapi.dll,{1}GET,HEAD,POST,TRACE,DEBUG", aspNetISAPIPath, verify);
 
                 // check to see if the dll is already in the list
-                bool removed = false;
+                bool wildcarded = false;
                 // ScriptMaps holds one string per extension mapping, and an entry's first
                 // comma-separated field is the extension.
                 PropertyValueCollection exts = properties["ScriptMaps"];
@@ -190,7 +190,7 @@ namespace SetupManager
                     // aspnet_isapi is wildcarded already or true wildcarded
                     if (exts[i].ToString().IndexOf(".*") == 0 || exts[i].ToString().IndexOf("*") == 0)
                     {
-                        removed = true;
+                        wildcarded = true;
                         break;
                     }
                 }
@@ -198,14 +198,14 @@ namespace SetupManager
                 // if removing then remove the value
                 if (removeMapping)
                 {
-                    if (removed)
+                    if (wildcarded)
                     {
                         properties["ScriptMaps"].Remove(value);
                     }
                 }
 
                 // if not removing, then this is an install, so put in whatever is needed
-                if (!removeMapping && !removed)
+                if (!removeMapping && !wildcarded)
                 {
                     // The new entry is put at index 0 so that the wildcard is the first mapping in
                     // the list.
@@ -321,7 +321,7 @@ namespace SetupManager
                         {
                             // Read the server comment
                             PropertyValueCollection serverBindings = pc["ServerComment"];
-                            string httpPort = serverBindings.Value.ToString();
+                            string serverComment = serverBindings.Value.ToString();
 
                             // Check if the normal port is my port
                             serverBindings = pc["ServerBindings"];

@@ -137,7 +137,7 @@ namespace ixbeZa
       string siteId = "1";
       string webAppName = "ArcGIS";
 
-      string value = (string)session["CustomActionData"];
+      string value = session["CustomActionData"];
       session.Log(string.Format("CustomActionData: {0}", value));
 
       // Split always returns at least one element, so options[0] exists even when CustomActionData
@@ -187,7 +187,7 @@ namespace ixbeZa
       string siteId = "1";
       string webAppName = "ArcGIS";
       
-      string value = (string)session["CustomActionData"];
+      string value = session["CustomActionData"];
       session.Log(string.Format("CustomActionData: {0}", value));
 
       // Split always returns at least one element, so an empty CustomActionData replaces the
@@ -233,7 +233,7 @@ namespace ixbeZa
         session.Log("Begin GetSiteName");
 
         //Get WEBSITE_ID MSI property form which to extract the data
-        string siteIdSelection = (string)session["WEBSITE_ID"];
+        string siteIdSelection = session["WEBSITE_ID"];
         session.Log("WEBSITE_ID: " + siteIdSelection);
 
         //Get a list of web site information
@@ -290,7 +290,7 @@ namespace ixbeZa
         string appPool = "DefaultAppPool";
 
         //Get the CustomActionData MSI property form which to extract the data
-        string value = (string)session["CustomActionData"];
+        string value = session["CustomActionData"];
         session.Log(string.Format("CustomActionData: {0}", value));
 
         // The expected layout is "SiteID|unused|DiskPath|AppNames|AppPool". Missing trailing
@@ -397,7 +397,7 @@ namespace ixbeZa
         string appPool = "DefaultAppPool";
 
         //Get the CustomActionData MSI property form which to extract the data
-        string value = (string)session["CustomActionData"];
+        string value = session["CustomActionData"];
         session.Log(string.Format("CustomActionData: {0}", value));
 
         // Same field layout as CreateWebApp: "SiteID|unused|DiskPath|AppNames|AppPool".
@@ -490,7 +490,7 @@ namespace ixbeZa
         session.Log("Begin CreateVDir");
 
         //Get the CustomActionData MSI property form which to extract the data
-        string value = (string)session["CustomActionData"];
+        string value = session["CustomActionData"];
         session.Log(string.Format("CustomActionData: {0}", value));
 
         //Prepare to get a list of website information
@@ -555,11 +555,11 @@ namespace ixbeZa
         session.Log("Begin GetSitePort");
 
         //Get WEBSITE_ID MSI property form which to extract the data
-        string siteIdSelection = (string)session["WEBSITE_ID"];
+        string siteIdSelection = session["WEBSITE_ID"];
         session.Log("WEBSITE_ID: " + siteIdSelection);
 
         //Get PORT MSI property form which to extract the data
-        string portSelection = (string)session["PORT"];
+        string portSelection = session["PORT"];
         session.Log("PORT: " + portSelection);
 
         //Get a list of web site information
@@ -650,7 +650,7 @@ namespace ixbeZa
         session.Log("Begin GetSiteDirectory");
 
         //Get WEBSITE_ID MSI property form which to extract the data
-        string siteIdSelection = (string)session["WEBSITE_ID"];
+        string siteIdSelection = session["WEBSITE_ID"];
         session.Log("WEBSITE_ID: " + siteIdSelection);
 
         //Get a list of web site information
@@ -694,7 +694,7 @@ namespace ixbeZa
         session.Log("Begin GetSiteType");
 
         //Get PORT MSI property form which to extract the data
-        string portSelection = (string)session["PORT"];
+        string portSelection = session["PORT"];
         session.Log("PORT: " + portSelection);
 
         //Get a list of web site information
@@ -743,7 +743,7 @@ namespace ixbeZa
         session.Log("Begin DeleteWebApp");
 
         //Get the CustomActionData MSI property form which to extract the data
-        string value = (string)session["CustomActionData"];
+        string value = session["CustomActionData"];
         session.Log(string.Format("CustomActionData: {0}", value));
 
         //Prepare to get a list of website information
@@ -810,7 +810,7 @@ namespace ixbeZa
         session.Log("Begin DeleteVirtualDirectory");
 
         //Get the CustomActionData MSI property form which to extract the data
-        string value = (string)session["CustomActionData"];
+        string value = session["CustomActionData"];
         session.Log(string.Format("CustomActionData: {0}", value));
 
         //Prepare to get a list of website information
@@ -870,15 +870,13 @@ namespace ixbeZa
     {      
       try
       {
-        // VDirExist returns true when the name is taken, so this flag is true for a conflict
-        // despite its name.
-        bool bValidVDir = true;                //Assume a valid folder path
+        bool vdirExists = true;
         session.Log("Begin ValidateVDir");
 
         //Get site id to verify we're checking against the correct web site
-        string siteIdSelection = (string)session["WEBSITE_ID"];
-        string webAppPath = (string)session["WEBSITE_DIR"];
-        string webAppName = (string)session["VDIRNAME"];
+        string siteIdSelection = session["WEBSITE_ID"];
+        string webAppPath = session["WEBSITE_DIR"];
+        string webAppName = session["VDIRNAME"];
 
         session.Log("WEBSITE_ID: " + siteIdSelection);
         session.Log("WEBSITE_DIR: " + webAppPath);
@@ -896,41 +894,41 @@ namespace ixbeZa
           WebsiteInformation swi = su.GetSiteIdWebSiteInformation(ar, siteIdSelection);
 
           //Check if virtual directory already exists and get the folder path
-          bValidVDir = su.VDirExist(swi.Name, webAppName, webAppPath, ref vdirOrFolder);
+          vdirExists = su.VDirExist(swi.Name, webAppName, webAppPath, ref vdirOrFolder);
 
           //Update the property value in the MSI 
-          session["IsValidVDir"] = bValidVDir == true ? "FALSE" : "TRUE";
+          session["IsValidVDir"] = vdirExists == true ? "FALSE" : "TRUE";
           session["VDirOrFolder"] = vdirOrFolder;
 
           session.Log("VDirOrFolder: " + vdirOrFolder);
 
           //Check virtual directory existance
-          if (bValidVDir)
+          if (vdirExists)
           {
             if (vdirOrFolder.Equals("Web Adaptor"))
             {
-              Record record2 = new Record(3);
-              record2[1] = 27702;
-              record2[2] = webAppName;
-              record2[3] = webAppPath;
-              session.Message(InstallMessage.FatalExit, record2);
+              Record record = new Record(3);
+              record[1] = 27702;
+              record[2] = webAppName;
+              record[3] = webAppPath;
+              session.Message(InstallMessage.FatalExit, record);
               return ActionResult.UserExit;
             }
             else if (vdirOrFolder.Equals("folder"))
             {
-              Record record2 = new Record(3);
-              record2[1] = 27701;
-              record2[2] = webAppName;
-              record2[3] = webAppPath;
-              session.Message(InstallMessage.FatalExit, record2);
+              Record record = new Record(3);
+              record[1] = 27701;
+              record[2] = webAppName;
+              record[3] = webAppPath;
+              session.Message(InstallMessage.FatalExit, record);
               return ActionResult.UserExit;
             }
             else if (vdirOrFolder.Equals("virtual directory"))
             {
-              Record record2 = new Record(2);
-              record2[1] = 27702;
-              record2[2] = webAppName;
-              session.Message(InstallMessage.FatalExit, record2);
+              Record record = new Record(2);
+              record[1] = 27702;
+              record[2] = webAppName;
+              session.Message(InstallMessage.FatalExit, record);
               return ActionResult.UserExit;
             }
           }
@@ -964,13 +962,13 @@ namespace ixbeZa
     {
       try
       {
-        bool bValidVDir = true;                //Assume a valid folder path
+        bool vdirExists = true;
         session.Log("Begin ValidateVDir");
 
         //Get site id to verify we're checking against the correct web site
-        string siteIdSelection = (string)session["WEBSITE_ID"];
-        string webAppPath = (string)session["WEBSITE_DIR"];
-        string webAppName = (string)session["VDIRNAME"];
+        string siteIdSelection = session["WEBSITE_ID"];
+        string webAppPath = session["WEBSITE_DIR"];
+        string webAppName = session["VDIRNAME"];
 
         session.Log("WEBSITE_ID: " + siteIdSelection);
         session.Log("WEBSITE_DIR: " + webAppPath);
@@ -986,18 +984,18 @@ namespace ixbeZa
           WebsiteInformation swi = su.GetSiteIdWebSiteInformation(ar, siteIdSelection);
 
           //Check if virtual directory already exists and get the folder path
-          bValidVDir = su.onlyVDirExist(swi.Name, webAppName, webAppPath);
+          vdirExists = su.onlyVDirExist(swi.Name, webAppName, webAppPath);
 
           //Update the property value in the MSI 
-          session["IsValidVDir"] = bValidVDir == true ? "FALSE" : "TRUE";
+          session["IsValidVDir"] = vdirExists == true ? "FALSE" : "TRUE";
 
           //Check virtual directory existance
-          if (bValidVDir)
+          if (vdirExists)
           {
-            Record record2 = new Record(2);
-            record2[1] = 27701;
-            record2[2] = webAppName;
-            session.Message(InstallMessage.FatalExit, record2);
+            Record record = new Record(2);
+            record[1] = 27701;
+            record[2] = webAppName;
+            session.Message(InstallMessage.FatalExit, record);
             return ActionResult.UserExit;
           }
         }
@@ -1029,7 +1027,7 @@ namespace ixbeZa
         session.Log("Begin RestartIIS");
 
         //Get the CustomActionData MSI property form which to extract the data
-        string siteId = (string)session["CustomActionData"];
+        string siteId = session["CustomActionData"];
         session.Log(string.Format("CustomActionData: {0}", siteId));
 
         //Prepare to get a list of website information
@@ -1074,7 +1072,7 @@ namespace ixbeZa
         session.Log("Begin AddDefaultDocument");
 
         //Get webAppName MSI property form which to extract the data
-        string site = (string)session["WEBSITE_ID"];
+        string site = session["WEBSITE_ID"];
         session.Log("WEBSITE_ID: " + site);
 
         //Get a list of website information
@@ -1122,10 +1120,10 @@ namespace ixbeZa
         session.Log("Begin UpdateWebConfig");
 
         //Get values from MSI properties form which to extract the data 
-        string siteId = (string)session["WEBSITE_ID"];
+        string siteId = session["WEBSITE_ID"];
         // CustomActionData carries only the web application name here; the site comes from
         // WEBSITE_ID.
-        string webAppName = (string)session["CustomActionData"];
+        string webAppName = session["CustomActionData"];
         session.Log("WEBSITE_ID: " + siteId);
         session.Log(string.Format("CustomActionData: {0}", webAppName));
 
@@ -1328,7 +1326,7 @@ namespace ixbeZa
     public static ActionResult RegisterAspNet40(Session session)
     {
       // CustomActionData is only logged; the .NET 4 path is always used.
-      string value = (string)session["CustomActionData"];
+      string value = session["CustomActionData"];
       session.Log(string.Format("CustomActionData: {0}", value));
 
       string aspNetRegIISPath = "";
@@ -1983,7 +1981,7 @@ namespace ixbeZa
         defaultDocumentSection["enabled"] = true;
 
         // Configure (and possibly overrides) the list of default documents
-        ConfigurationElementCollection filesCollection = (ConfigurationElementCollection)defaultDocumentSection.GetCollection("files");
+        ConfigurationElementCollection filesCollection = defaultDocumentSection.GetCollection("files");
 
         // Add the document on top of the default list of default documents.
         ConfigurationElement fileElement = filesCollection.CreateElement("add");
